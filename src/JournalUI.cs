@@ -29,6 +29,7 @@ namespace OutwardJournal
     public class JournalData
     {
         public bool AutoOff;                 // true = écriture automatique désactivée
+        public bool RecOnlyKnown;            // true = onglet Recettes limité aux recettes connues
         public List<JournalEntry> Entries = new List<JournalEntry>();
 
         public string Book = "";

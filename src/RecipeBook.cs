@@ -80,9 +80,10 @@ namespace OutwardJournal
         /// <summary>
         /// Returns null when the manager, the recipe list or the knowledge object is missing, or
         /// when anything throws. Otherwise it returns one entry per distinct name, station and
-        /// ingredients, sorted by station and then by name.
+        /// ingredients, sorted by station and then by name. With <paramref name="includeUnknown"/>,
+        /// the recipes not learned come too, with Known false.
         /// </summary>
-        public static List<RecipeInfo> Collect(object ch)
+        public static List<RecipeInfo> Collect(object ch, bool includeUnknown = false)
         {
             StringBuilder diag = new StringBuilder();
             _diag = diag;
@@ -132,11 +133,11 @@ namespace OutwardJournal
                         unknown++;
                         continue;
                     }
-                    if (!isLearned.Value)
+                    if (!isLearned.Value && !includeUnknown)
                     {
                         continue;
                     }
-                    learned++;
+                    if (isLearned.Value) learned++;
                     // Describe returns null when no result item is found. Such a recipe is counted
                     // as learned but is not shown.
                     RecipeInfo info = Describe(riv);
@@ -144,6 +145,7 @@ namespace OutwardJournal
                     {
                         continue;
                     }
+                    info.Known = isLearned.Value;
                     // Only the first three shown recipes are dumped, which keeps the log small.
                     if (dumped < 3)
                     {
@@ -185,6 +187,7 @@ namespace OutwardJournal
                     {
                         existing.QtyMin = Math.Min(existing.QtyMin, info.Qty);
                         existing.QtyMax = Math.Max(existing.QtyMax, info.Qty);
+                        existing.Known |= info.Known;
                     }
                     else
                     {

@@ -405,6 +405,7 @@ namespace OutwardJournal
         public int Qty = 1, QtyMin = 1, QtyMax = 1;
         public int StationOrder = 3;
         public bool Generic;
+        public bool Known;
         public List<string> Ingredients = new List<string>();
         public string Station = "";
         public int IconId;
