@@ -348,7 +348,7 @@ namespace UnityEngine
     public static class Engine
     {
         static readonly List<Coroutine> Routines = new List<Coroutine>();
-        static readonly Dictionary<string, MethodInfo> Messages = new Dictionary<string, MethodInfo>();
+        static readonly Dictionary<(Type, string), MethodInfo> Messages = new Dictionary<(Type, string), MethodInfo>();
 
         /// <summary>One frame: time advances, the keys pressed since the last frame are down, each
         /// enabled MonoBehaviour of an active game object gets Update, the coroutines take a step,
@@ -390,7 +390,7 @@ namespace UnityEngine
         /// <summary>Calls the message method (Awake, Update…) whatever its access, as Unity does.</summary>
         internal static void Send(Object target, string message)
         {
-            string key = target.GetType().FullName + "." + message;
+            var key = (target.GetType(), message);
             if (!Messages.TryGetValue(key, out MethodInfo m))
             {
                 for (Type t = target.GetType(); m == null && t != null; t = t.BaseType)

@@ -1,0 +1,63 @@
+// Stand-in for the game's characters: the local player with their inventory, stash and menus,
+// the character manager, and the game's control switches.
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public class CharacterManager : MonoBehaviour
+{
+    public static CharacterManager Instance;
+    void Awake() { Instance = this; }
+
+    public Character GetFirstLocalCharacter()
+    {
+        return Resources.FindObjectsOfTypeAll<Character>().FirstOrDefault(c => c.IsLocalPlayer);
+    }
+}
+
+public class Character : MonoBehaviour
+{
+    public string UID { get; set; }
+    public string Name { get; set; }
+    public bool IsLocalPlayer { get; set; }
+    public CharacterInventory Inventory { get; set; }
+    public ItemContainer Stash { get; set; }
+    public CharacterUI CharacterUI { get; set; }
+
+    // The game calls both on a death; kept out of inlining so a hook sees each call.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Die() { gameObject.SetActive(false); }
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SendDeathRPC() { }
+}
+
+/// <summary>The pouch and the bag are containers on children of the character.</summary>
+public class CharacterInventory
+{
+    public ItemContainer Pouch, Bag;
+
+    public int ItemCountInPouch(int id) { return Pouch.ItemCount(id); }
+    public int ItemCountInBag(int id) { return Bag.ItemCount(id); }
+    public int ItemCount(int id) { return ItemCountInPouch(id) + ItemCountInBag(id); }
+    public bool TakeItemToPouch(Item item) { return Pouch.AddItem(item); }
+}
+
+/// <summary>The game's switches of the player's controls, each on or off per player.</summary>
+public static class ControlsInput
+{
+    static readonly HashSet<string> Off = new HashSet<string>();
+
+    static void Set(string what, int playerId, bool active)
+    {
+        if (active) Off.Remove(what + playerId); else Off.Add(what + playerId);
+    }
+    public static bool IsActive(string what, int playerId) { return !Off.Contains(what + playerId); }
+
+    public static void SetMovementActive(int playerId, bool active) { Set("Movement", playerId, active); }
+    public static void SetCameraActive(int playerId, bool active) { Set("Camera", playerId, active); }
+    public static void SetActionActive(int playerId, bool active) { Set("Action", playerId, active); }
+    public static void SetQuickSlotActive(int playerId, bool active) { Set("QuickSlot", playerId, active); }
+    public static void SetDeployActive(int playerId, bool active) { Set("Deploy", playerId, active); }
+    public static void SetMenuActive(int playerId, bool active) { Set("Menu", playerId, active); }
+}

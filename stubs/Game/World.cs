@@ -1,0 +1,108 @@
+// Stand-in for the game's world: its clock, its areas, and one call that builds the world in a
+// first scene, for the host and the tests alike. The player, their menus and the game's
+// managers are kept across scenes; what lies in a scene goes with it.
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+public class EnvironmentConditions : MonoBehaviour
+{
+    /// <summary>Hours since the start of the game.</summary>
+    public static double GameTime;
+    public static EnvironmentConditions Instance;
+    void Awake() { Instance = this; }
+
+    public float TimeOfDay { get { return (float)(GameTime % 24.0); } }
+}
+
+public class AreaManager : MonoBehaviour
+{
+    public static AreaManager Instance;
+    void Awake() { Instance = this; }
+    public Area CurrentArea;
+}
+
+public class Area
+{
+    readonly string _name;
+    public Area(string name) { _name = name; }
+    public string GetName() { return _name; }
+}
+
+public class World
+{
+    public const string FirstScene = "Maison";
+    public const int JournalId = 9810001, BreadId = 4000010;
+
+    public Character Player;
+
+    public static World Build()
+    {
+        var world = new World();
+        LoadScene(FirstScene);
+        EnvironmentConditions.GameTime = 8.0;
+        GameObject game = Kept(new GameObject("Game"));
+        game.AddComponent<CharacterManager>();
+        game.AddComponent<ItemManager>();
+        game.AddComponent<EnvironmentConditions>();
+        game.AddComponent<AreaManager>().CurrentArea = new Area(FirstScene);
+        ResourcesPrefabManager prefabs = game.AddComponent<ResourcesPrefabManager>();
+        prefabs.AddPrefab(JournalId, "Journal d'aventurier");
+        prefabs.AddPrefab(BreadId, "Pain");
+        Kept(new GameObject("EventSystem")).AddComponent<EventSystem>();
+
+        GameObject pgo = Kept(new GameObject("Joueur"));
+        pgo.transform.localRotation = Quaternion.Euler(0f, 90f, 0f);
+        Character player = world.Player = pgo.AddComponent<Character>();
+        player.UID = "joueur-1";
+        player.Name = "Elwen";
+        player.IsLocalPlayer = true;
+        player.Inventory = new CharacterInventory { Pouch = Container(pgo, "Poche"), Bag = Container(pgo, "Sac") };
+        player.Stash = Container(pgo, "Coffre");
+        player.Inventory.TakeItemToPouch(ItemManager.Instance.GenerateItemNetwork(BreadId));
+        BuildMenus(player);
+        return world;
+    }
+
+    /// <summary>The player's UI: Canvas > CharacterMenus > QuestLogDisplay, the Journal menu
+    /// hidden until the game shows it.</summary>
+    public static CharacterUI BuildMenus(Character player)
+    {
+        GameObject canvas = Kept(new GameObject("MenuCanvas", typeof(RectTransform), typeof(Canvas)));
+        CharacterUI ui = player.CharacterUI = canvas.AddComponent<CharacterUI>();
+        ui.TargetCharacter = player;
+        GameObject menus = Child("CharacterMenus", canvas);
+        menus.AddComponent<CanvasGroup>();
+        GameObject ql = Child("QuestLogDisplay", menus);
+        ui.QuestLog = ql.AddComponent<QuestLogDisplay>();
+        ui.QuestLog.m_characterUI = ui;
+        ui.QuestLog.m_lblQuestTitle = Child("Title", ql).AddComponent<Text>();
+        ui.QuestLog.m_lblQuestTitle.font = new Font { name = "Plume" };
+        ql.SetActive(false);
+        return ui;
+    }
+
+    /// <summary>The game loads a scene; the current area takes its name.</summary>
+    public static void LoadScene(string name)
+    {
+        SceneManager.LoadScene(name);
+        if (AreaManager.Instance != null) AreaManager.Instance.CurrentArea = new Area(name);
+    }
+
+    static GameObject Kept(GameObject go) { Object.DontDestroyOnLoad(go); return go; }
+
+    static GameObject Child(string name, GameObject parent)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    static ItemContainer Container(GameObject owner, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(owner.transform, false);
+        return go.AddComponent<ItemContainer>();
+    }
+}
