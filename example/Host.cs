@@ -14,11 +14,12 @@ public class Host
     public const int Fps = 30;
     public World World { get; private set; }
 
-    /// <summary>A fresh engine, the world of the first scene, then the loader with the plug-in.</summary>
+    /// <summary>A fresh engine, the world of the first scene (the game's save in the game folder),
+    /// then the loader with the plug-in.</summary>
     public static Host Start(string gameFolder, Assembly plugin)
     {
         Engine.Reset();
-        var host = new Host { World = World.Build() };
+        var host = new Host { World = World.Build(System.IO.Path.Combine(gameFolder, "save.txt")) };
         Chainloader.Start(gameFolder, plugin);
         return host;
     }
@@ -51,6 +52,15 @@ public class Host
                 break;
             case "menu": player.CharacterUI.HideMenu(MenuScreens.QuestLog, false); Wait(1f / Fps); break;
             case "show": Show(); break;
+            case "type": Type(int.Parse(args[0]), arg.Substring(args[0].Length).TrimStart().Replace("\\n", "\n")); break;
+            case "click": Click(arg); break;
+            case "drag":
+                Book().transform.Find("Drag").GetComponent<EventTrigger>().OnDrag(
+                    new PointerEventData(EventSystem.current) { delta = new Vector2(float.Parse(args[0]), float.Parse(args[1])) });
+                Wait(1f / Fps);
+                break;
+            case "time": EnvironmentConditions.GameTime = double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture); break;
+            case "area": AreaManager.Instance.CurrentArea = new Area(arg); break;
             case "quit": return false;
             default: Console.WriteLine("(unknown command: " + line + ")"); break;
         }
@@ -67,6 +77,47 @@ public class Host
     {
         Text t = book.Find(path).GetComponent<Text>();
         return Regex.Replace(t.text, "</?(b|color)[^>]*>", "").Replace("\u200B", "").Replace("\n", "\\n");
+    }
+
+    /// <summary>The player clicks into shown page P (1 left, 2 right) at the end of its text, then
+    /// types the text at ten keys a second; while a page turns under the typing, the player waits
+    /// for it, and a moment more.</summary>
+    void Type(int page, string text)
+    {
+        InputField field = Book().transform.Find("Page" + page).GetComponent<InputField>();
+        EventSystem.current.SetSelectedGameObject(field.gameObject);
+        field.ActivateInputField();
+        bool typing = field.isFocused;
+        Func<bool> ready = () => UnityEngine.Object.FindObjectsOfType<InputField>().Any(f => f.isFocused && f.IsInteractable());
+        foreach (char c in text)
+        {
+            if (typing && !ready())
+            {
+                for (int i = 0; i < 2 * Fps && !ready(); i++) Engine.Step(1f / Fps);
+                Wait(0.2f);
+            }
+            Input.Press(KeyFor(c), c);
+            Wait(0.1f);
+        }
+    }
+
+    static KeyCode KeyFor(char c)
+    {
+        if (char.IsAsciiLetter(c)) return KeyCode.A + (char.ToLowerInvariant(c) - 'a');
+        if (char.IsAsciiDigit(c)) return KeyCode.Alpha0 + (c - '0');
+        int i = " \n.,-/".IndexOf(c);
+        return i < 0 ? KeyCode.None : new[] { KeyCode.Space, KeyCode.Return, KeyCode.Period, KeyCode.Comma, KeyCode.Minus, KeyCode.Slash }[i];
+    }
+
+    /// <summary>The player clicks the active button of that name in the notebook; as with the
+    /// event system, a click elsewhere ends the typing in a page first.</summary>
+    void Click(string name)
+    {
+        Button button = Book()?.GetComponentsInChildren<Button>(false).FirstOrDefault(b => b.name == name);
+        if (button == null) { Console.WriteLine("(no button " + name + " shown)"); return; }
+        EventSystem.current.SetSelectedGameObject(null);
+        button.OnPointerClick(new PointerEventData(EventSystem.current));
+        Wait(1f / Fps);
     }
 
     /// <summary>What the screen shows of the notebook, one "label: value" a line.</summary>

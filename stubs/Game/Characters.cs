@@ -1,6 +1,7 @@
 // Stand-in for the game's characters: the local player with their inventory, stash and menus,
 // the character manager, and the game's control switches.
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -8,7 +9,17 @@ using UnityEngine;
 public class CharacterManager : MonoBehaviour
 {
     public static CharacterManager Instance;
+    public string SaveFile;
     void Awake() { Instance = this; }
+
+    /// <summary>The game saves what the local player's containers hold, one "name=id,id" line each.</summary>
+    void OnApplicationQuit()
+    {
+        Character player = GetFirstLocalCharacter();
+        if (SaveFile == null || player == null) return;
+        File.WriteAllLines(SaveFile, player.gameObject.GetComponentsInChildren<ItemContainer>(true)
+            .Select(c => c.name + "=" + string.Join(",", c.Items.Select(i => i.ItemID))));
+    }
 
     public Character GetFirstLocalCharacter()
     {

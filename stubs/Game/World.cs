@@ -1,6 +1,9 @@
 // Stand-in for the game's world: its clock, its areas, and one call that builds the world in a
 // first scene, for the host and the tests alike. The player, their menus and the game's
-// managers are kept across scenes; what lies in a scene goes with it.
+// managers are kept across scenes; what lies in a scene goes with it. What the player's
+// containers hold is the game's save, written when the game quits.
+using System.IO;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
@@ -37,13 +40,15 @@ public class World
 
     public Character Player;
 
-    public static World Build()
+    /// <summary>The world of the first scene; the player's containers come from the save file if
+    /// there is one, else the player starts with a bread in the pouch.</summary>
+    public static World Build(string saveFile)
     {
         var world = new World();
         LoadScene(FirstScene);
         EnvironmentConditions.GameTime = 8.0;
         GameObject game = Kept(new GameObject("Game"));
-        game.AddComponent<CharacterManager>();
+        game.AddComponent<CharacterManager>().SaveFile = saveFile;
         game.AddComponent<ItemManager>();
         game.AddComponent<EnvironmentConditions>();
         game.AddComponent<AreaManager>().CurrentArea = new Area(FirstScene);
@@ -60,7 +65,11 @@ public class World
         player.IsLocalPlayer = true;
         player.Inventory = new CharacterInventory { Pouch = Container(pgo, "Poche"), Bag = Container(pgo, "Sac") };
         player.Stash = Container(pgo, "Coffre");
-        player.Inventory.TakeItemToPouch(ItemManager.Instance.GenerateItemNetwork(BreadId));
+        if (!File.Exists(saveFile)) player.Inventory.TakeItemToPouch(ItemManager.Instance.GenerateItemNetwork(BreadId));
+        else
+            foreach (string[] line in File.ReadAllLines(saveFile).Select(l => l.Split('=')))
+                foreach (string id in line[1].Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries))
+                    pgo.transform.Find(line[0]).GetComponent<ItemContainer>().AddItem(ItemManager.Instance.GenerateItemNetwork(int.Parse(id)));
         BuildMenus(player);
         return world;
     }

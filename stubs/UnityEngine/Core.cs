@@ -297,10 +297,19 @@ namespace UnityEngine
     {
         static HashSet<KeyCode> _down = new HashSet<KeyCode>(), _pressed = new HashSet<KeyCode>();
         static string _typed = "", _typing = "";
+        static bool _taken;
 
         public static bool GetKeyDown(KeyCode key) { return _down.Contains(key); }
         /// <summary>The characters typed during this frame ('\b' for a backspace).</summary>
         public static string inputString { get { return _typed; } }
+
+        /// <summary>The typed characters as a text field consumes them: the first to ask gets them.</summary>
+        internal static string TakeTyped()
+        {
+            string t = _taken ? "" : _typed;
+            _taken = true;
+            return t;
+        }
 
         /// <summary>Stand-in: the host presses a key, typing the character it gives, if any.</summary>
         public static void Press(KeyCode key, char typed = '\0')
@@ -311,7 +320,7 @@ namespace UnityEngine
         internal static void NextFrame()
         {
             _down = _pressed; _pressed = new HashSet<KeyCode>();
-            _typed = _typing; _typing = "";
+            _typed = _typing; _typing = ""; _taken = false;
         }
     }
 

@@ -418,8 +418,9 @@ namespace UnityEngine.UI
         {
             if (!_focused) return;
             if (Input.GetKeyDown(KeyCode.Escape)) { DeactivateInputField(); return; }
-            foreach (char ch in Input.inputString)
-                if (_focused && !readOnly && IsInteractable()) Type(ch);
+            if (readOnly || !IsInteractable()) return;
+            foreach (char ch in Input.TakeTyped())
+                if (_focused) Type(ch);
         }
 
         void Type(char ch)
