@@ -61,6 +61,7 @@ public class Host
                 break;
             case "time": EnvironmentConditions.GameTime = double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture); break;
             case "area": AreaManager.Instance.CurrentArea = new Area(arg); break;
+            case "language": LocalizationManager.Instance.SetLanguage(args[0], arg.Substring(args[0].Length).Trim()); break;
             case "quit": return false;
             default: Console.WriteLine("(unknown command: " + line + ")"); break;
         }

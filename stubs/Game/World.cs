@@ -51,6 +51,7 @@ public class World
         game.AddComponent<CharacterManager>().SaveFile = saveFile;
         game.AddComponent<ItemManager>();
         game.AddComponent<EnvironmentConditions>();
+        game.AddComponent<LocalizationManager>();
         game.AddComponent<AreaManager>().CurrentArea = new Area(FirstScene);
         ResourcesPrefabManager prefabs = game.AddComponent<ResourcesPrefabManager>();
         prefabs.AddPrefab(JournalId, "Journal d'aventurier");
