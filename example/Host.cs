@@ -13,6 +13,7 @@ public class Host
 {
     public const int Fps = 30;
     public World World { get; private set; }
+    Character _other;
 
     /// <summary>A fresh engine, the world of the first scene (the game's save in the game folder),
     /// then the loader with the plug-in.</summary>
@@ -61,11 +62,27 @@ public class Host
                 break;
             case "time": EnvironmentConditions.GameTime = double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture); break;
             case "area": AreaManager.Instance.CurrentArea = new Area(arg); break;
+            case "enemy": World.Spawn(args[0], args[1], float.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture), true); break;
+            case "kill":
+            case "hit":
+                Character enemy = Enemy(arg), dealer = player;
+                if (m.Groups[1].Value == "hit") dealer = _other != null ? _other : _other = World.Spawn("Compagnon", "", 100f, false);
+                enemy.ReceiveHit(dealer, enemy.Health);
+                Wait(1f / Fps);
+                break;
             case "language": LocalizationManager.Instance.SetLanguage(args[0], arg.Substring(args[0].Length).Trim()); break;
             case "quit": return false;
             default: Console.WriteLine("(unknown command: " + line + ")"); break;
         }
         return true;
+    }
+
+    /// <summary>The standing enemy of that name, or a new one two metres ahead, its name key
+    /// found in the game's text table.</summary>
+    Character Enemy(string name)
+    {
+        return UnityEngine.Object.FindObjectsOfType<Character>().FirstOrDefault(c => c.IsAI && c.Name == name)
+            ?? World.Spawn(name, LocalizationManager.Instance.m_generalLocalization.FirstOrDefault(t => t.Value == name).Key ?? "", 2f, true);
     }
 
     /// <summary>The notebook of the newest Journal menu.</summary>

@@ -39,6 +39,17 @@ public class World
     public const int JournalId = 9810001, BreadId = 4000010;
 
     public Character Player;
+    int _spawned;
+
+    /// <summary>The game's enemies by name key: max health, impact resistance, faction and
+    /// resistances by DamageType; any other key gets the last line's.</summary>
+    static readonly (string Key, float Hp, float Impact, Faction Faction, float[] Res)[] Enemies =
+    {
+        ("Enemy_Bandit", 220f, 20f, Faction.Bandits, new[] { 0.1f, 0f, 0f, -0.2f, 0f, 0f }),
+        ("Enemy_Wolf", 130f, 10f, Faction.Wildlife, new[] { 0f, 0f, 0.2f, 0f, 0.5f, -0.3f }),
+        ("Enemy_Hyena", 90f, 5f, Faction.Wildlife, new[] { 0f, 0f, 0f, 0f, 0f, -0.1f }),
+        ("", 100f, 10f, Faction.Wildlife, new float[6]),
+    };
 
     /// <summary>The world of the first scene; the player's containers come from the save file if
     /// there is one, else the player starts with a bread in the pouch.</summary>
@@ -73,6 +84,25 @@ public class World
                     pgo.transform.Find(line[0]).GetComponent<ItemContainer>().AddItem(ItemManager.Instance.GenerateItemNetwork(int.Parse(id)));
         BuildMenus(player);
         return world;
+    }
+
+    /// <summary>A character of the active scene, DIST metres ahead of the player: an enemy of
+    /// that name key with its stats, or, not AI, another player.</summary>
+    public Character Spawn(string name, string locKey, float distance, bool ai)
+    {
+        var go = new GameObject(name);
+        go.transform.position = Player.transform.position + Player.transform.forward * distance;
+        Character c = go.AddComponent<Character>();
+        c.UID = "pnj-" + ++_spawned;
+        c.Name = name;
+        c.m_nameLocKey = locKey;
+        c.IsAI = ai;
+        var e = Enemies.FirstOrDefault(x => x.Key == locKey || x.Key == "");
+        c.Faction = ai ? e.Faction : Faction.Player;
+        c.Stats.m_maxHealthStat.BaseValue = c.Stats.m_maxHealthStat.CurrentValue = c.Health = e.Hp;
+        c.Stats.m_totalImpactResistance = e.Impact;
+        c.Stats.m_damageResistance = (float[])e.Res.Clone();
+        return c;
     }
 
     /// <summary>The player's UI: Canvas > CharacterMenus > QuestLogDisplay, the Journal menu
