@@ -70,6 +70,10 @@ public class Host
                 enemy.ReceiveHit(dealer, enemy.Health);
                 Wait(1f / Fps);
                 break;
+            case "learn":
+                foreach (Recipe r in RecipeManager.Instance.Recipes.Where(r => r.Results[0].RefItem.Name == arg))
+                    player.Inventory.RecipeKnowledge.LearnRecipe(r);
+                break;
             case "language": LocalizationManager.Instance.SetLanguage(args[0], arg.Substring(args[0].Length).Trim()); break;
             case "quit": return false;
             default: Console.WriteLine("(unknown command: " + line + ")"); break;

@@ -90,6 +90,7 @@ public class CharacterStats
 public class CharacterInventory
 {
     public ItemContainer Pouch, Bag;
+    public CharacterRecipeKnowledge RecipeKnowledge { get; } = new CharacterRecipeKnowledge();
 
     public int ItemCountInPouch(int id) { return Pouch.ItemCount(id); }
     public int ItemCountInBag(int id) { return Bag.ItemCount(id); }

@@ -67,6 +67,16 @@ public class World
         ResourcesPrefabManager prefabs = game.AddComponent<ResourcesPrefabManager>();
         prefabs.AddPrefab(JournalId, "Journal d'aventurier");
         prefabs.AddPrefab(BreadId, "Pain");
+        string[] items = { "Eau claire", "Herbe des marais", "Bâton", "Lin", "Bois", "Fer", "Potion de soin", "Ragoût", "Sandwich", "Torche", "Flèches" };
+        for (int i = 0; i < items.Length; i++) prefabs.AddPrefab(4000020 + 10 * i, items[i]);
+        TagSourceManager tags = game.AddComponent<TagSourceManager>();
+        RecipeManager recipes = game.AddComponent<RecipeManager>();
+        recipes.Add(Recipe.CraftingType.Alchemy, 4000080, 1, 4000020, 4000030, 4000030);
+        recipes.Add(Recipe.CraftingType.Cooking, 4000090, 1, tags.m_anyMeatTag, tags.m_anyVegetableTag, tags.m_waterTag);
+        recipes.Add(Recipe.CraftingType.Cooking, 4000100, 1, tags.m_anyBreadTag, tags.m_anyMeatTag);
+        recipes.Add(Recipe.CraftingType.Survival, 4000110, 1, 4000040, 4000050);
+        recipes.Add(Recipe.CraftingType.Survival, 4000120, 3, 4000060, 4000070);
+        recipes.Add(Recipe.CraftingType.Survival, 4000120, 5, 4000060, 4000070);
         Kept(new GameObject("EventSystem")).AddComponent<EventSystem>();
 
         GameObject pgo = Kept(new GameObject("Joueur"));
