@@ -74,6 +74,7 @@ public class Host
                 foreach (Recipe r in RecipeManager.Instance.Recipes.Where(r => r.Results[0].RefItem.Name == arg))
                     player.Inventory.RecipeKnowledge.LearnRecipe(r);
                 break;
+            case "deploy": World.Deploy(arg); Wait(1f / Fps); break;
             case "language": LocalizationManager.Instance.SetLanguage(args[0], arg.Substring(args[0].Length).Trim()); break;
             case "quit": return false;
             default: Console.WriteLine("(unknown command: " + line + ")"); break;

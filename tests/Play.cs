@@ -43,8 +43,10 @@ sealed class Play : IDisposable
         Assert.Equal(1, Host.World.Player.Inventory.ItemCount(World.JournalId));
     }
 
+    /// <summary>The game quits (the game and the plug-in save), and the plug-in's hooks go.</summary>
     public void Dispose()
     {
+        Host.Quit();
         new HarmonyLib.Harmony("tests").UnpatchAll();
         Console.SetOut(_console);
     }

@@ -83,6 +83,7 @@ public class ItemManager : MonoBehaviour
         item.ItemID = id;
         item.Name = prefab.Name;
         item.ItemIcon = prefab.ItemIcon;
+        if (prefab.GetComponent<Deployable>() != null) item.gameObject.AddComponent<Deployable>().ParentItem = item;
         return item;
     }
 

@@ -69,6 +69,8 @@ public class World
         prefabs.AddPrefab(BreadId, "Pain");
         string[] items = { "Eau claire", "Herbe des marais", "Bâton", "Lin", "Bois", "Fer", "Potion de soin", "Ragoût", "Sandwich", "Torche", "Flèches" };
         for (int i = 0; i < items.Length; i++) prefabs.AddPrefab(4000020 + 10 * i, items[i]);
+        prefabs.AddPrefab(5000010, "Feu de camp").gameObject.AddComponent<Deployable>();
+        prefabs.AddPrefab(5000020, "Tente").gameObject.AddComponent<Deployable>();
         TagSourceManager tags = game.AddComponent<TagSourceManager>();
         RecipeManager recipes = game.AddComponent<RecipeManager>();
         recipes.Add(Recipe.CraftingType.Alchemy, 4000080, 1, 4000020, 4000030, 4000030);
@@ -113,6 +115,17 @@ public class World
         c.Stats.m_totalImpactResistance = e.Impact;
         c.Stats.m_damageResistance = (float[])e.Res.Clone();
         return c;
+    }
+
+    /// <summary>The player deploys the item of that name where they stand: the game plays the
+    /// deploy animation, then deploys it.</summary>
+    public void Deploy(string itemName)
+    {
+        Item item = ItemManager.Instance.GenerateItemNetwork(ResourcesPrefabManager.Instance.FindPrefab(itemName).ItemID);
+        item.ChangeParent(null, Player.transform.position, Player.transform.rotation);
+        Deployable deployable = item.GetComponent<Deployable>();
+        deployable.StartDeployAnimation();
+        deployable.OnReceiveDeploy();
     }
 
     /// <summary>The player's UI: Canvas > CharacterMenus > QuestLogDisplay, the Journal menu
