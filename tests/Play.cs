@@ -1,6 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Metadata;
+using System.Reflection.PortableExecutable;
 using System.Runtime.Loader;
 using Xunit;
 
@@ -9,6 +12,7 @@ using Xunit;
 
 /// <summary>A fresh game started through the example's host: the loader loads the plug-in anew
 /// (its own copy, as a new launch of the game would), and the console is captured.</summary>
+/// <remarks>Harmony tells patch methods apart by module ID, so each copy gets a new one.</remarks>
 sealed class Play : IDisposable
 {
     readonly StringWriter _out = new StringWriter();
@@ -20,8 +24,27 @@ sealed class Play : IDisposable
     {
         Game = game ?? Directory.CreateTempSubdirectory("oj").FullName;
         Console.SetOut(_out);
-        var plugin = new AssemblyLoadContext(null).LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, "OutwardJournal.dll"));
-        Host = Host.Start(Game, plugin);
+        Host = Host.Start(Game, Install());
+    }
+
+    /// <summary>The plug-in and its files in &lt;game&gt;/BepInEx/plugins, loaded with a new module ID.</summary>
+    Assembly Install()
+    {
+        string dir = Directory.CreateDirectory(Path.Combine(Game, "BepInEx", "plugins")).FullName;
+        foreach (string f in Directory.GetFiles(AppContext.BaseDirectory, "*.png").Append(Path.Combine(AppContext.BaseDirectory, "liste_ennemis.txt")))
+            File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
+        byte[] image = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "OutwardJournal.dll"));
+        byte[] mvid;
+        using (var pe = new PEReader(new MemoryStream(image)))
+        {
+            var md = pe.GetMetadataReader();
+            mvid = md.GetGuid(md.GetModuleDefinition().Mvid).ToByteArray();
+        }
+        byte[] fresh = Guid.NewGuid().ToByteArray();
+        for (int i = 0; i <= image.Length - 16; i++)
+            if (image.AsSpan(i, 16).SequenceEqual(mvid)) fresh.CopyTo(image, i);
+        File.WriteAllBytes(Path.Combine(dir, "OutwardJournal.dll"), image);
+        return new AssemblyLoadContext(null).LoadFromAssemblyPath(Path.Combine(dir, "OutwardJournal.dll"));
     }
 
     public string Config { get { return Path.Combine(Game, "BepInEx", "config"); } }
@@ -43,11 +66,14 @@ sealed class Play : IDisposable
         Assert.Equal(1, Host.World.Player.Inventory.ItemCount(World.JournalId));
     }
 
-    /// <summary>The game quits (the game and the plug-in save), and the plug-in's hooks go.</summary>
+    /// <summary>The game quits (the game and the plug-in save), and the plug-in's hooks go (by
+    /// owner: Harmony's UnpatchAll finds patches by method objects, which .NET may re-create).</summary>
     public void Dispose()
     {
         Host.Quit();
-        new HarmonyLib.Harmony("tests").UnpatchAll();
+        var harmony = new HarmonyLib.Harmony("tests");
+        foreach (MethodBase original in HarmonyLib.Harmony.GetAllPatchedMethods().ToList())
+            harmony.Unpatch(original, HarmonyLib.HarmonyPatchType.All, "*");
         Console.SetOut(_console);
     }
 }
