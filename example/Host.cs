@@ -46,7 +46,7 @@ public class Host
             case "key": Input.Press(Enum.Parse<KeyCode>(arg, true)); Wait(1f / Fps); break;
             case "use":
                 int id = arg.Length > 0 ? int.Parse(arg) : World.JournalId;
-                Item item = player.Inventory.Pouch.Items.Concat(player.Inventory.Bag.Items).FirstOrDefault(i => i.ItemID == id);
+                Item item = Carried(id);
                 if (item == null) Console.WriteLine("(nothing carried with ID " + id + ")");
                 else item.Use(player);
                 Wait(1f / Fps);
@@ -75,11 +75,37 @@ public class Host
                     player.Inventory.RecipeKnowledge.LearnRecipe(r);
                 break;
             case "deploy": World.Deploy(arg); Wait(1f / Fps); break;
+            case "drop":
+            case "stash":
+                Item carried = Carried(World.JournalId);
+                if (carried == null) Console.WriteLine("(no journal carried)");
+                else if (m.Groups[1].Value == "stash") player.Stash.AddItem(carried);
+                else carried.ChangeParent(null, player.transform.position + player.transform.forward * 0.5f, Quaternion.identity);
+                Wait(1f / Fps);
+                break;
+            case "scene": World.LoadScene(arg); Wait(1f / Fps); break;
+            case "where": Where(); break;
             case "language": LocalizationManager.Instance.SetLanguage(args[0], arg.Substring(args[0].Length).Trim()); break;
             case "quit": return false;
             default: Console.WriteLine("(unknown command: " + line + ")"); break;
         }
         return true;
+    }
+
+    Item Carried(int id)
+    {
+        return World.Player.Inventory.Pouch.Items.Concat(World.Player.Inventory.Bag.Items).FirstOrDefault(i => i.ItemID == id);
+    }
+
+    /// <summary>Where each copy of the journal is: pouch, bag, stash, or its place in the world.</summary>
+    void Where()
+    {
+        var places = Resources.FindObjectsOfTypeAll<Item>().Where(i => i.ItemID == World.JournalId).Select(i =>
+            i.ParentContainer != null ? new[] { "Poche", "Sac", "Coffre" }.Zip(new[] { "pouch", "bag", "stash" }).First(n => n.First == i.ParentContainer.name).Second
+            : !i.IsInWorld ? null
+            : string.Format(System.Globalization.CultureInfo.InvariantCulture, "world ({0:0.00}, {1:0.00}, {2:0.00}) in {3}",
+                i.transform.position.x, i.transform.position.y, i.transform.position.z, i.gameObject.scene.name)).Where(p => p != null).ToList();
+        Console.WriteLine("journal: " + (places.Count == 0 ? "none" : string.Join("; ", places)));
     }
 
     /// <summary>The standing enemy of that name, or a new one two metres ahead, its name key
