@@ -1,6 +1,8 @@
 // The host: the game stand-in, the engine's frames and the loader, driven by commands that stand
 // for the player's keys, clicks and deeds. The example program and the tests both go through it.
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -12,6 +14,7 @@ using UnityEngine.UI;
 public class Host
 {
     public const int Fps = 30;
+    static readonly Dictionary<string, string> Containers = new Dictionary<string, string> { { "Poche", "pouch" }, { "Sac", "bag" }, { "Coffre", "stash" } };
     public World World { get; private set; }
     Character _other;
 
@@ -42,7 +45,7 @@ public class Host
         Character player = World.Player;
         switch (m.Groups[1].Value)
         {
-            case "wait": Wait(float.Parse(arg, System.Globalization.CultureInfo.InvariantCulture)); break;
+            case "wait": Wait(float.Parse(arg, CultureInfo.InvariantCulture)); break;
             case "key": Input.Press(Enum.Parse<KeyCode>(arg, true)); Wait(1f / Fps); break;
             case "use":
                 int id = arg.Length > 0 ? int.Parse(arg) : World.JournalId;
@@ -56,13 +59,13 @@ public class Host
             case "type": Type(int.Parse(args[0]), arg.Substring(args[0].Length).TrimStart().Replace("\\n", "\n")); break;
             case "click": Click(arg); break;
             case "drag":
-                Book().transform.Find("Drag").GetComponent<EventTrigger>().OnDrag(
-                    new PointerEventData(EventSystem.current) { delta = new Vector2(float.Parse(args[0]), float.Parse(args[1])) });
+                var move = new Vector2(float.Parse(args[0], CultureInfo.InvariantCulture), float.Parse(args[1], CultureInfo.InvariantCulture));
+                Book().transform.Find("Drag").GetComponent<EventTrigger>().OnDrag(new PointerEventData(EventSystem.current) { delta = move });
                 Wait(1f / Fps);
                 break;
-            case "time": EnvironmentConditions.GameTime = double.Parse(arg, System.Globalization.CultureInfo.InvariantCulture); break;
+            case "time": EnvironmentConditions.GameTime = double.Parse(arg, CultureInfo.InvariantCulture); break;
             case "area": AreaManager.Instance.CurrentArea = new Area(arg); break;
-            case "enemy": World.Spawn(args[0], args[1], float.Parse(args[2], System.Globalization.CultureInfo.InvariantCulture), true); break;
+            case "enemy": World.Spawn(args[0], args[1], float.Parse(args[2], CultureInfo.InvariantCulture), true); break;
             case "kill":
             case "hit":
                 Character enemy = Enemy(arg), dealer = player;
@@ -100,11 +103,13 @@ public class Host
     /// <summary>Where each copy of the journal is: pouch, bag, stash, or its place in the world.</summary>
     void Where()
     {
-        var places = Resources.FindObjectsOfTypeAll<Item>().Where(i => i.ItemID == World.JournalId).Select(i =>
-            i.ParentContainer != null ? new[] { "Poche", "Sac", "Coffre" }.Zip(new[] { "pouch", "bag", "stash" }).First(n => n.First == i.ParentContainer.name).Second
-            : !i.IsInWorld ? null
-            : string.Format(System.Globalization.CultureInfo.InvariantCulture, "world ({0:0.00}, {1:0.00}, {2:0.00}) in {3}",
-                i.transform.position.x, i.transform.position.y, i.transform.position.z, i.gameObject.scene.name)).Where(p => p != null).ToList();
+        var places = new List<string>();
+        foreach (Item i in Resources.FindObjectsOfTypeAll<Item>().Where(i => i.ItemID == World.JournalId))
+        {
+            Vector3 p = i.transform.position;
+            if (i.ParentContainer != null) places.Add(Containers[i.ParentContainer.name]);
+            else if (i.IsInWorld) places.Add(string.Format(CultureInfo.InvariantCulture, "world ({0:0.00}, {1:0.00}, {2:0.00}) in {3}", p.x, p.y, p.z, i.gameObject.scene.name));
+        }
         Console.WriteLine("journal: " + (places.Count == 0 ? "none" : string.Join("; ", places)));
     }
 

@@ -62,14 +62,14 @@ public class RecipeManager : MonoBehaviour
 
     public IEnumerable<Recipe> Recipes { get { return m_recipes.Values; } }
 
-    /// <summary>A recipe giving the result item, from items (an int ID) and categories (a Tag).</summary>
-    public void Add(Recipe.CraftingType station, int result, int quantity, params object[] ingredients)
+    /// <summary>A recipe giving the named item, from items (by name) and categories (a Tag).</summary>
+    public void Add(Recipe.CraftingType station, string result, int quantity, params object[] ingredients)
     {
         var r = new Recipe { UID = "recette-" + (m_recipes.Count + 1), RecipeID = m_recipes.Count + 1, CraftingStationType = station };
-        r.Results = new[] { new ItemQuantity { RefItem = ResourcesPrefabManager.Instance.GetItemPrefab(result), Quantity = quantity } };
+        r.Results = new[] { new ItemQuantity { RefItem = ResourcesPrefabManager.Instance.FindPrefab(result), Quantity = quantity } };
         r.Ingredients = ingredients.Select(i => i is Tag t
             ? new RecipeIngredient { AddedIngredientType = new TagSourceSelector { m_cachedObj = t, m_selectedUID = new UID { m_value = t.UID } } }
-            : new RecipeIngredient { AddedIngredient = ResourcesPrefabManager.Instance.GetItemPrefab((int)i) }).ToArray();
+            : new RecipeIngredient { AddedIngredient = ResourcesPrefabManager.Instance.FindPrefab((string)i) }).ToArray();
         m_recipes[r.UID] = r;
     }
 }

@@ -73,12 +73,12 @@ public class World
         prefabs.AddPrefab(5000020, "Tente").gameObject.AddComponent<Deployable>();
         TagSourceManager tags = game.AddComponent<TagSourceManager>();
         RecipeManager recipes = game.AddComponent<RecipeManager>();
-        recipes.Add(Recipe.CraftingType.Alchemy, 4000080, 1, 4000020, 4000030, 4000030);
-        recipes.Add(Recipe.CraftingType.Cooking, 4000090, 1, tags.m_anyMeatTag, tags.m_anyVegetableTag, tags.m_waterTag);
-        recipes.Add(Recipe.CraftingType.Cooking, 4000100, 1, tags.m_anyBreadTag, tags.m_anyMeatTag);
-        recipes.Add(Recipe.CraftingType.Survival, 4000110, 1, 4000040, 4000050);
-        recipes.Add(Recipe.CraftingType.Survival, 4000120, 3, 4000060, 4000070);
-        recipes.Add(Recipe.CraftingType.Survival, 4000120, 5, 4000060, 4000070);
+        recipes.Add(Recipe.CraftingType.Alchemy, "Potion de soin", 1, "Eau claire", "Herbe des marais", "Herbe des marais");
+        recipes.Add(Recipe.CraftingType.Cooking, "Ragoût", 1, tags.m_anyMeatTag, tags.m_anyVegetableTag, tags.m_waterTag);
+        recipes.Add(Recipe.CraftingType.Cooking, "Sandwich", 1, tags.m_anyBreadTag, tags.m_anyMeatTag);
+        recipes.Add(Recipe.CraftingType.Survival, "Torche", 1, "Bâton", "Lin");
+        recipes.Add(Recipe.CraftingType.Survival, "Flèches", 3, "Bois", "Fer");
+        recipes.Add(Recipe.CraftingType.Survival, "Flèches", 5, "Bois", "Fer");
         Kept(new GameObject("EventSystem")).AddComponent<EventSystem>();
 
         GameObject pgo = Kept(new GameObject("Joueur"));

@@ -10,8 +10,8 @@ using Newtonsoft.Json.Serialization;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
     public enum SpriteMeshType { FullRect, Tight }
     public enum RenderTextureFormat { ARGB32 = 0 }
 
@@ -98,12 +98,11 @@ namespace UnityEngine
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f, uint extrude = 0,
             SpriteMeshType meshType = SpriteMeshType.Tight, Vector4 border = default(Vector4))
         {
-            return new Sprite { texture = texture, rect = rect, border = border };
+            return new Sprite { texture = texture, rect = rect };
         }
     }
 
@@ -113,11 +112,10 @@ namespace UnityEngine
     {
         float[] _data = new float[0];
         public int samples { get { return _data.Length; } }
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, _data = new float[lengthSamples * channels], frequency = frequency };
+            return new AudioClip { name = name, _data = new float[lengthSamples * channels] };
         }
         public bool SetData(float[] data, int offsetSamples)
         {

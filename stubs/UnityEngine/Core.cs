@@ -201,9 +201,6 @@ namespace UnityEngine
             return new Vector3(p.x / localScale.x, p.y / localScale.y, p.z / localScale.z);
         }
 
-        public int childCount { get { return Children.Count; } }
-        public Transform GetChild(int index) { return Children[index]; }
-        public int GetSiblingIndex() { return _parent == null ? 0 : _parent.Children.IndexOf(this); }
         public void SetAsLastSibling()
         {
             if (_parent == null) return;
@@ -300,10 +297,9 @@ namespace UnityEngine
         static bool _taken;
 
         public static bool GetKeyDown(KeyCode key) { return _down.Contains(key); }
-        /// <summary>The characters typed during this frame ('\b' for a backspace).</summary>
-        public static string inputString { get { return _typed; } }
 
-        /// <summary>The typed characters as a text field consumes them: the first to ask gets them.</summary>
+        /// <summary>The characters typed during this frame ('\b' for a backspace), as a text field
+        /// consumes them: the first to ask gets them.</summary>
         internal static string TakeTyped()
         {
             string t = _taken ? "" : _typed;

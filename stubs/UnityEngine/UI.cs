@@ -205,10 +205,9 @@ namespace UnityEngine.UI
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform { get { return transform as RectTransform; } }
 
-        /// <summary>Stand-in: the vertices and triangles last built for drawing (in Unity they go
-        /// to the CanvasRenderer).</summary>
+        /// <summary>Stand-in: the vertices last built for drawing (in Unity the mesh goes to the
+        /// CanvasRenderer).</summary>
         public readonly List<UIVertex> drawnVertices = new List<UIVertex>();
-        public readonly List<int> drawnTriangles = new List<int>();
 
         void Awake() { SetVerticesDirty(); }
         public virtual void SetVerticesDirty() { Canvas.SetDirty(this); }
@@ -219,7 +218,7 @@ namespace UnityEngine.UI
             var vh = new VertexHelper();
             OnPopulateMesh(vh);
             foreach (BaseMeshEffect fx in GetComponents<BaseMeshEffect>()) if (fx.IsActive()) fx.ModifyMesh(vh);
-            vh.CopyTo(drawnVertices, drawnTriangles);
+            vh.CopyTo(drawnVertices);
         }
 
         protected virtual void OnPopulateMesh(VertexHelper vh) { Quad(vh, rectTransform.rect, new Rect(0f, 0f, 1f, 1f), color); }
@@ -313,7 +312,7 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Automatic = 3 }
+        public enum Mode { None = 0 }
         public Mode mode { get; set; }
     }
 
@@ -451,10 +450,10 @@ namespace UnityEngine.UI
         public void AddTriangle(int idx0, int idx1, int idx2) { _tris.Add(idx0); _tris.Add(idx1); _tris.Add(idx2); }
         public void Dispose() { }
 
-        internal void CopyTo(List<UIVertex> verts, List<int> tris)
+        internal void CopyTo(List<UIVertex> verts)
         {
-            verts.Clear(); verts.AddRange(_verts);
-            tris.Clear(); tris.AddRange(_tris);
+            verts.Clear();
+            verts.AddRange(_verts);
         }
 
         /// <summary>Puts a copy of the mesh under it for each offset, in the given colour.</summary>
