@@ -181,11 +181,7 @@ namespace UnityEngine
             get { return _parent == null ? localPosition : _parent.TransformPoint(localPosition); }
             set { localPosition = _parent == null ? value : _parent.InverseTransformPoint(value); }
         }
-        public Quaternion rotation
-        {
-            get { return _parent == null ? localRotation : _parent.rotation * localRotation; }
-            set { localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value; }
-        }
+        public Quaternion rotation { get { return _parent == null ? localRotation : _parent.rotation * localRotation; } }
         public Vector3 forward { get { return rotation * Vector3.forward; } }
         public Vector3 right { get { return rotation * Vector3.right; } }
 

@@ -11,8 +11,8 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum TextAnchor { UpperLeft = 0, MiddleLeft = 3, MiddleCenter = 4 }
+    public enum FontStyle { Normal, Bold, Italic }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
 
@@ -69,7 +69,6 @@ namespace UnityEngine
     public struct TextGenerationSettings
     {
         public int fontSize;
-        public float lineSpacing;
         public bool richText;
         public float scaleFactor;
         public Vector2 generationExtents;
@@ -83,7 +82,7 @@ namespace UnityEngine
         static readonly Regex Tags = new Regex("</?(b|i|color|size)(=[^>]*)?>");
 
         internal static float Advance(TextGenerationSettings s) { return s.fontSize * 0.5f; }
-        internal static float LineHeight(TextGenerationSettings s) { return s.fontSize * 1.15f * (s.lineSpacing > 0f ? s.lineSpacing : 1f); }
+        internal static float LineHeight(TextGenerationSettings s) { return s.fontSize * 1.15f; }
 
         internal static List<string> Lines(string text, TextGenerationSettings s)
         {
@@ -278,7 +277,7 @@ namespace UnityEngine.UI
         {
             return new TextGenerationSettings
             {
-                fontSize = fontSize, lineSpacing = 1f, richText = supportRichText, scaleFactor = pixelsPerUnit,
+                fontSize = fontSize, richText = supportRichText, scaleFactor = pixelsPerUnit,
                 generationExtents = extents, horizontalOverflow = horizontalOverflow
             };
         }
