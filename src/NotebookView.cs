@@ -2275,6 +2275,8 @@ namespace OutwardJournal
 
         public void AppendRaw(string entry)
         {
+            // Sur un autre onglet, l'entrée va au journal enregistré, pas au texte de l'onglet.
+            if (_tab != 0) { _data.Book = Append(Intro + _data.Book, entry).Substring(Intro.Length); _dirty = true; SaveIfDirty(); return; }
             _book = Append(_book, entry);
             StoreBook();
             _dirty = true;

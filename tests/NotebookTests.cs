@@ -153,6 +153,19 @@ public class NotebookTests
     }
 
     [Fact]
+    public void An_entry_appended_on_another_tab_goes_to_the_journal()
+    {
+        using var play = new Play();
+        NotebookView view = View(play);
+        var data = new JournalData { Book = "Jour un." };
+        Set(view, "_data", data);
+        Set(view, "_tab", 1);
+        Set(view, "_book", "§ Bestiaire");
+        view.AppendRaw("Jour deux.");
+        Assert.Equal("Jour un." + Sep + "Jour deux.", data.Book);
+    }
+
+    [Fact]
     public void Decorate_draws_each_kind_of_line()
     {
         string drawn = (string)Call(null, "Decorate", "§ Titre\nVaincus : 3\nJour 2 - 08h00 - Cierzo\n- - - - - - - -\n[dessin:loup]\n"
