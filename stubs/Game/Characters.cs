@@ -78,7 +78,6 @@ public class CharacterStats
 {
     public Stat m_maxHealthStat = new Stat();
     public float m_totalImpactResistance;
-    public float m_movementSpeed = 1f;
     /// <summary>By DamageType.</summary>
     public float[] m_damageResistance = new float[6], m_damageProtection = new float[6];
 
