@@ -108,7 +108,7 @@ namespace OutwardJournal
             if (!Plugin.Instance.AutoEntriesEnabled(uid)) return;
 
             var kills = new List<KillInfo>();
-            var SujetsN = new List<string>();
+            var sujets = new List<string>();
             foreach (Group g in _pending)
             {
                 var k = new KillInfo
@@ -118,7 +118,7 @@ namespace OutwardJournal
                 kills.Add(k);
                 // Builds the notice text, for example "3 x Bandit" for a group of three, or just
                 // "Bandit" for one.
-                SujetsN.Add(g.Count > 1 ? g.Count + " x " + g.Name : g.Name);
+                sujets.Add(g.Count > 1 ? g.Count + " x " + g.Name : g.Name);
             }
             // En-tête de l'entrée : le jour et le lieu.
             var headParts = new List<string>();
@@ -128,8 +128,8 @@ namespace OutwardJournal
             // are both missing.
             string entete = headParts.Count > 0 ? string.Join(", ", headParts.ToArray()) : "?";
             Plugin.Instance.RecordKills(uid, kills, entete);
-            Plugin.NotifyPlayer(chr, "Carnet : victoire notée (" + string.Join(", ", SujetsN.ToArray()) + ").");
-            Plugin.Log.LogInfo("[Diag] victoires notées : " + string.Join(", ", SujetsN.ToArray()));
+            Plugin.NotifyPlayer(chr, "Carnet : victoire notée (" + string.Join(", ", sujets.ToArray()) + ").");
+            Plugin.Log.LogInfo("[Diag] victoires notées : " + string.Join(", ", sujets.ToArray()));
         }
 
         // ---- choix de l'esquisse ------------------------------------------

@@ -54,7 +54,7 @@ namespace OutwardJournal
         RectTransform _winRt;
         Text _head;
         Text _counter;
-        Text _autoLabel;
+        Text _infoLabel;
         Text _keyLabel;
         bool _rebinding;
         GameObject _settings;
@@ -946,8 +946,8 @@ namespace OutwardJournal
             NewPlateButton(ImgRect("TabJ", _winRt, 60, 20, 170, 64), "Journal", out _tabLabel[0], 20, delegate { SetTab(0); });
             NewPlateButton(ImgRect("TabC", _winRt, 176, 20, 286, 64), "Bestiaire", out _tabLabel[1], 18, delegate { SetTab(1); });
             NewPlateButton(ImgRect("TabR", _winRt, 292, 20, 402, 64), "Recettes", out _tabLabel[2], 18, delegate { SetTab(2); });
-            _autoLabel = NewText(ImgRect("Info", _winRt, 708, 644, 932, 686), "", 17, TextAnchor.MiddleCenter, Gold);
-            _autoLabel.resizeTextForBestFit = true; _autoLabel.resizeTextMinSize = 9; _autoLabel.resizeTextMaxSize = 17;
+            _infoLabel = NewText(ImgRect("Info", _winRt, 708, 644, 932, 686), "", 17, TextAnchor.MiddleCenter, Gold);
+            _infoLabel.resizeTextForBestFit = true; _infoLabel.resizeTextMinSize = 9; _infoLabel.resizeTextMaxSize = 17;
 
             // Les deux pages de saisie.
             BuildPage(0, LX0, TY0, LX1, TY1, "Écris ici...");
@@ -1365,7 +1365,7 @@ namespace OutwardJournal
         // jour, heure et lieu en bas à droite du carnet
         void UpdateInfo()
         {
-            if (_autoLabel == null) return;
+            if (_infoLabel == null) return;
             try
             {
                 string place = Rx.GetPlaceName();
@@ -1375,7 +1375,7 @@ namespace OutwardJournal
                 if (day > 0) parts.Add("Jour " + day);
                 if (!string.IsNullOrEmpty(time)) parts.Add(time);
                 if (!string.IsNullOrEmpty(place)) parts.Add(place);
-                _autoLabel.text = string.Join(" - ", parts.ToArray());
+                _infoLabel.text = string.Join(" - ", parts.ToArray());
             }
             catch (Exception e) { Plugin.Log.LogDebug("info : " + e.Message); }
         }

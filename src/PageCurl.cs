@@ -93,12 +93,12 @@ namespace OutwardJournal
             // is needed.
             if (vh.currentVertCount < 4) return;
             var vBase = default(UIVertex); vh.PopulateUIVertex(ref vBase, 0);
-            var vFast = default(UIVertex); vh.PopulateUIVertex(ref vFast, 2);
+            var vFar = default(UIVertex); vh.PopulateUIVertex(ref vFar, 2);
             var rtR = LeafRt.rect;
             float xMin = rtR.xMin, xMax = rtR.xMax, yMin = rtR.yMin, yMax = rtR.yMax;
-            Vector2 ur = vBase.uv0, uF = vFast.uv0;
-            float uxMin = Mathf.Min(ur.x, uF.x), uxMax = Mathf.Max(ur.x, uF.x);
-            float uyMin = Mathf.Min(ur.y, uF.y), uyMax = Mathf.Max(ur.y, uF.y);
+            Vector2 uBase = vBase.uv0, uFar = vFar.uv0;
+            float uxMin = Mathf.Min(uBase.x, uFar.x), uxMax = Mathf.Max(uBase.x, uFar.x);
+            float uyMin = Mathf.Min(uBase.y, uFar.y), uyMax = Mathf.Max(uBase.y, uFar.y);
             float cw2 = Mathf.Max(0.001f, xMax - xMin), ch2 = Mathf.Max(0.001f, yMax - yMin);
             // Pages centred left of the spine get negative x, so distance from the spine maps onto
             // the page's own x range.

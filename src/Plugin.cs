@@ -394,17 +394,17 @@ namespace OutwardJournal
                 Scene active = SceneManager.GetActiveScene();
                 // A copy can only be placed in the remembered scene, so nothing happens elsewhere.
                 if (active.name != wantScene) return;              // pas encore là où il faut
-                List<Component> srw = WorldJournals();
+                List<Component> existing = WorldJournals();
                 // Extra copies beyond the first are destroyed, and this poll stops there.
                 // Placement is reconsidered on the next poll.
-                if (srw.Count > 1)                                // plusieurs exemplaires : on garde le premier
+                if (existing.Count > 1)                           // plusieurs exemplaires : on garde le premier
                 {
-                    for (int k = 1; k < srw.Count; k++)
-                        Rx.Call(Rx.GetStatic(Rx.FindType("ItemManager"), "Instance"), "DestroyItem", srw[k]);
-                    Log.LogInfo("[Diag] exemplaires en trop retirés : " + (srw.Count - 1));
+                    for (int k = 1; k < existing.Count; k++)
+                        Rx.Call(Rx.GetStatic(Rx.FindType("ItemManager"), "Instance"), "DestroyItem", existing[k]);
+                    Log.LogInfo("[Diag] exemplaires en trop retirés : " + (existing.Count - 1));
                     return;
                 }
-                if (srw.Count == 1) { _missingPolls = 0; return; } // il est bien là, le joueur le verra
+                if (existing.Count == 1) { _missingPolls = 0; return; } // il est bien là, le joueur le verra
                 // At least three polls in a row must find no copy, about 9 s, before one is
                 // generated, so slow loading is not mistaken for absence.
                 if (++_missingPolls < 3) return;                   // laisser le temps de charger

@@ -118,16 +118,16 @@ namespace OutwardJournal
                     return null;
                 }
                 int total = 0, learned = 0, unknown = 0, dumped = 0;
-                foreach (object riv in all)
+                foreach (object recipe in all)
                 {
-                    if (riv == null)
+                    if (recipe == null)
                     {
                         continue;
                     }
                     total++;
                     // Null means no form of IsRecipeLearned gave an answer. The recipe is counted
                     // as unknown and is not shown.
-                    bool? isLearned = Learned(know, riv);
+                    bool? isLearned = Learned(know, recipe);
                     if (!isLearned.HasValue)
                     {
                         unknown++;
@@ -140,7 +140,7 @@ namespace OutwardJournal
                     if (isLearned.Value) learned++;
                     // Describe returns null when no result item is found. Such a recipe is counted
                     // as learned but is not shown.
-                    RecipeInfo info = Describe(riv);
+                    RecipeInfo info = Describe(recipe);
                     if (info == null)
                     {
                         continue;
@@ -151,7 +151,7 @@ namespace OutwardJournal
                     {
                         diag.AppendLine("--- exemple " + (dumped + 1) + " : " + info.Name + " x" + info.Qty +
                             " | " + info.Station + " | " + string.Join(", ", info.Ingredients.ToArray()));
-                        diag.AppendLine(Dump(riv, 0));
+                        diag.AppendLine(Dump(recipe, 0));
                         dumped++;
                     }
                     list.Add(info);

@@ -11,7 +11,7 @@ namespace OutwardJournal
     {
         private const BindingFlags Inst = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         private static string _path;
-        private static string Path0()
+        private static string LogPath()
         {
             // The path is cached, so the directory is created only on the first write of a
             // session.
@@ -28,14 +28,14 @@ namespace OutwardJournal
             {
                 if (!Input.GetKeyDown(KeyCode.F8)) return;
                 Component mine = Rx.GetLocalCharacter() as Component;
-                Type TChar = Rx.FindType("Character");
-                if (mine == null || TChar == null) return;
+                Type charType = Rx.FindType("Character");
+                if (mine == null || charType == null) return;
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("=== F8 " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " | " + Rx.GetPlaceName() + " ===");
                 int n = 0;
                 // FindObjectsOfTypeAll also returns inactive objects and ones outside the scene,
                 // which is why the activeInHierarchy check below is needed.
-                foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll(TChar))
+                foreach (UnityEngine.Object o in Resources.FindObjectsOfTypeAll(charType))
                 {
                     Component c = o as Component;
                     if (c == null || !c.gameObject.activeInHierarchy || c == mine) continue;
@@ -51,7 +51,7 @@ namespace OutwardJournal
                 // The header is written even when nothing is found, so every key press leaves an
                 // entry in the file.
                 if (n == 0) sb.AppendLine("(aucun ennemi dans un rayon de 40 m)");
-                File.AppendAllText(Path0(), sb.ToString(), Encoding.UTF8);
+                File.AppendAllText(LogPath(), sb.ToString(), Encoding.UTF8);
                 Plugin.Log.LogMessage("Journal : " + n + " ennemi(s) noté(s) dans stats.log");
             }
             catch (Exception e) { Plugin.Log.LogDebug("StatsLog.Tick : " + e.Message); }
@@ -65,7 +65,7 @@ namespace OutwardJournal
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("=== MORT " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ===");
                 Describe(sb, ch, "mort");
-                File.AppendAllText(Path0(), sb.ToString(), Encoding.UTF8);
+                File.AppendAllText(LogPath(), sb.ToString(), Encoding.UTF8);
             }
             catch (Exception e) { Plugin.Log.LogDebug("StatsLog.OnDeath : " + e.Message); }
         }
