@@ -111,7 +111,7 @@ namespace OutwardJournal
                 if (chr == null || !Plugin.CampAsk.Value) return;
                 // The prompt is only offered when the inventory holds at least one of this item
                 // ID; a non-int result counts as none.
-                object count = Rx.Call(Rx.Get(chr, "Inventory"), "ItemCount", new object[] { 9810001 });
+                object count = Rx.Call(Rx.Get(chr, "Inventory"), "ItemCount", Plugin.ItemId);
                 if (!(count is int) || (int)count <= 0) return;
                 // The key press is accepted for 45 seconds after the prompt.
                 _askUntil = now + 45f;

@@ -21,7 +21,7 @@ namespace OutwardJournal
             { Plugin.Log.LogWarning("Journal : Harmony ou Item introuvable, l'objet n'ouvrira pas le carnet."); return; }
 
             // The Harmony ID matches the plugin GUID.
-            object harmony = Activator.CreateInstance(harmonyType, "outwardjournal.adventurer");
+            object harmony = Activator.CreateInstance(harmonyType, Plugin.GUID);
             object postfix = Activator.CreateInstance(methodType,
                 typeof(ItemHook).GetMethod("OnUsePostfix", BindingFlags.Static | BindingFlags.Public));
 

@@ -113,7 +113,7 @@ namespace OutwardJournal
             object ch = Rx.GetLocalCharacter();
             if (ch == null) return;
             // A missing or non-int result counts as 0, which reads as "not carried".
-            int n = (int)(Rx.Call(Rx.Get(ch, "Inventory"), "ItemCount", ItemId) is int c ? c : 0);
+            int n = Rx.Call(Rx.Get(ch, "Inventory"), "ItemCount", ItemId) is int c ? c : 0;
             if (n <= 0) { Notify(ch, "Tu n'as pas ton journal sur toi."); return; }
             Log.LogInfo("[Diag] raccourci : ouverture du carnet.");
             OnItemUsed(ch);
@@ -363,13 +363,13 @@ namespace OutwardJournal
             bool inStash = has is bool b && b;
             // Here -1 means the call returned nothing usable. It only appears in the diagnostic
             // line.
-            int n = (int)(Rx.Call(inv, "ItemCount", ItemId) is int i ? i : -1);
-            int inPocket = (int)(Rx.Call(inv, "ItemCountInPouch", ItemId) is int p ? p : -1);
-            int inBag = (int)(Rx.Call(inv, "ItemCountInBag", ItemId) is int g ? g : -1);
+            int n = Rx.Call(inv, "ItemCount", ItemId) is int i ? i : -1;
+            int inPocket = Rx.Call(inv, "ItemCountInPouch", ItemId) is int p ? p : -1;
+            int inBag = Rx.Call(inv, "ItemCountInBag", ItemId) is int g ? g : -1;
             string diag = "coffre=" + inStash + ", total=" + n + ", poche=" + inPocket + ", sac=" + inBag;
             if (diag != _lastDiag) { _lastDiag = diag; Log.LogInfo("[Diag] Journal d'aventurier : " + diag); }
 
-            int heldNow = (int)(Rx.Call(inv, "ItemCount", ItemId) is int h ? h : 0);
+            int heldNow = Rx.Call(inv, "ItemCount", ItemId) is int h ? h : 0;
             if (heldNow > 0)
             {
                 if (_carriedSince < 0) _carriedSince = Time.unscaledTime;

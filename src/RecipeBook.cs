@@ -63,9 +63,6 @@ namespace OutwardJournal
         private const BindingFlags AllS =
             BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
-        private const BindingFlags AllS2 =
-            BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
-
         /// <summary>
         /// Describe looks for this exact text to mark a recipe as generic, and IngredientLabel
         /// returns it. If the two ever differ, the grouping breaks.
@@ -708,11 +705,10 @@ namespace OutwardJournal
             {
                 _emptyDumped++;
                 _diag.AppendLine("--- recette sans ingrédient lisible : " + info.Name);
-                IEnumerable rc2 = ings as IEnumerable;
-                if (rc2 != null && !(ings is string))
+                if (ic != null && !(ings is string))
                 {
                     int n = 0;
-                    foreach (object ing in rc2)
+                    foreach (object ing in ic)
                     {
                         // Only the first two ingredients are dumped.
                         if (n++ >= 2) break;
