@@ -80,7 +80,7 @@ namespace OutwardJournal
         /// ingredients, sorted by station and then by name. With <paramref name="includeUnknown"/>,
         /// the recipes not learned come too, with Known false.
         /// </summary>
-        public static List<RecipeInfo> Collect(object ch, bool includeUnknown = false)
+        public static List<RecipeInfo> Collect(object ch, bool includeUnknown)
         {
             StringBuilder diag = new StringBuilder();
             _diag = diag;
